@@ -1,6 +1,7 @@
 // Stand-in for SpeechLib, the COM interop of SAPI (no COM and no SAPI here): only the members that
 // camera.utils.TTS calls. Speak hands the text, rate and volume to espeak-ng, which writes the sound
-// to speech.wav in the working folder; the one voice is espeak-ng's default.
+// to speech.wav in the working folder. The one voice is espeak-ng's Mandarin (cmn), as the first voice
+// of SAPI on the Chinese Windows that the program's announcements are written for.
 using System;
 using System.Diagnostics;
 using System.Text;
@@ -43,7 +44,7 @@ namespace SpeechLib
         public void Speak(string Text, SpeechVoiceSpeakFlags Flags)
         {
             ProcessStartInfo info = new ProcessStartInfo("espeak-ng",
-                string.Format("-s {0} -a {1} -w speech.wav --stdin", (int)(175 * Math.Pow(3, Rate / 10.0)), Volume));
+                string.Format("-v cmn -s {0} -a {1} -w speech.wav --stdin", (int)(175 * Math.Pow(3, Rate / 10.0)), Volume));
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
             using (Process process = Process.Start(info))
