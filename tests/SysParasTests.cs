@@ -38,9 +38,11 @@ public class SysParasTests
         Assert.Equal(0, SysParas.addParas("backColor", "蓝色"));
         SysParas.paras.Clear();
 
+        TextWriter stderr = System.Console.Error;
         StringWriter error = new StringWriter();
         System.Console.SetError(error);
         Assert.Equal(-1, SysParas.addParas("backColor", "红色"));
+        System.Console.SetError(stderr);
         Assert.Contains("保存参数出错:backColor=红色", error.ToString());
         Assert.Equal("蓝色", load("backColor"));
     }
