@@ -35,7 +35,7 @@ namespace OpenCvSharp
         public int Width { get { return m.Cols; } }
         public int Height { get { return m.Rows; } }
         public void ReleaseData() { m.Release(); }
-        public void Dispose() { m.Release(); }
+        public void Dispose() { ReleaseData(); }
     }
 }
 
@@ -193,20 +193,21 @@ namespace OpenCvSharp.Extensions
         {
             int cn = Image.GetPixelFormatSize(src.PixelFormat) / 8;
             Mat dst = new Mat(new Cv.Mat(src.Height, src.Width, Cv.MatType.CV_8UC(cn)));
-            Copy(src, dst, ImageLockMode.ReadOnly, true);
+            Copy(src, dst, true);
             return dst;
         }
 
         public static Bitmap ToBitmap(Mat src)
         {
             Bitmap dst = new Bitmap(src.Cols, src.Rows, src.m.Channels() == 4 ? PixelFormat.Format32bppArgb : PixelFormat.Format24bppRgb);
-            Copy(dst, src, ImageLockMode.WriteOnly, false);
+            Copy(dst, src, false);
             return dst;
         }
 
-        static unsafe void Copy(Bitmap bitmap, Mat mat, ImageLockMode mode, bool toMat)
+        static unsafe void Copy(Bitmap bitmap, Mat mat, bool toMat)
         {
-            BitmapData data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), mode, bitmap.PixelFormat);
+            BitmapData data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                toMat ? ImageLockMode.ReadOnly : ImageLockMode.WriteOnly, bitmap.PixelFormat);
             try
             {
                 int rowBytes = bitmap.Width * (Image.GetPixelFormatSize(bitmap.PixelFormat) / 8);
