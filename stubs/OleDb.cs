@@ -35,7 +35,6 @@ namespace System.Data.OleDb
             }
         }
 
-        public void Close() { connection.Close(); }
         public void Dispose() { connection.Dispose(); }
     }
 
