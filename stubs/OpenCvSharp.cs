@@ -18,23 +18,25 @@ namespace OpenCvSharp
     public enum StructuringElementShape { Rect = 0 }
     public enum BitDepth { U8 = 8 }
 
-    /// <summary>An image that owns its pixel buffer, rows WidthStep bytes apart.</summary>
+    /// <summary>An image that owns its pixel buffer, rows WidthStep bytes apart; as with cvCreateImage, each row starts on a 4-byte boundary.</summary>
     public class IplImage : IDisposable
     {
         internal Cv.Mat m;
+        private Cv.Mat buffer;
 
         internal IplImage(Cv.Mat m) { this.m = m; }
 
         public IplImage(CPlusPlus.Size size, BitDepth depth, int channels)
         {
-            m = new Cv.Mat(size.Height, size.Width, Cv.MatType.CV_8UC(channels));
+            buffer = new Cv.Mat(size.Height, (size.Width * channels + 3) & ~3, Cv.MatType.CV_8UC1);
+            m = Cv.Mat.FromPixelData(size.Height, size.Width, Cv.MatType.CV_8UC(channels), buffer.Data, buffer.Step());
         }
 
         public IntPtr ImageData { get { return m.Data; } }
         public int WidthStep { get { return (int)m.Step(); } }
         public int Width { get { return m.Cols; } }
         public int Height { get { return m.Rows; } }
-        public void ReleaseData() { m.Release(); }
+        public void ReleaseData() { m.Release(); buffer?.Release(); }
         public void Dispose() { ReleaseData(); }
     }
 }
@@ -112,7 +114,13 @@ namespace OpenCvSharp.CPlusPlus
         public Mat[] Split() { return m.Split().Select(c => new Mat(c)).ToArray(); }
         public void Release() { m.Release(); }
         public T At<T>(int i0, int i1) where T : unmanaged { return m.At<T>(i0, i1); }
-        public IplImage ToIplImage(bool copyData) { return new IplImage(copyData ? m.Clone() : m); }
+        public IplImage ToIplImage(bool copyData)
+        {
+            if (!copyData) return new IplImage(m);
+            IplImage img = new IplImage(Size(), BitDepth.U8, m.Channels());
+            m.CopyTo(img.m);
+            return img;
+        }
 
         public static MatExpr operator *(double s, Mat a) { return new MatExpr { e = s * a.m }; }
     }
