@@ -682,9 +682,9 @@ namespace camera.utils
                             // keeps tmp within 0..255; e.g. (100,100,100) gives 12800>>7 = 100.
                             // The weights apply to bytes in B,G,R order.
                             int tmp = ((srcPtr[posOut] * 15 + srcPtr[posOut + 1] * 75 + srcPtr[posOut + 2] * 38) >> 7);
-                            // The filter mask is indexed as y*width+x, assuming a row stride equal
-                            // to the width.
-                            if (filterImgPtr[y * width + x] > 0)
+                            // The filter mask is single-channel, so its row offset uses its own
+                            // WidthStep and one byte per pixel.
+                            if (filterImgPtr[filterImgTmp.WidthStep * y + x] > 0)
                             {
                                 histogram[tmp]++;
                                 if (tmp > maxSum)
@@ -720,7 +720,7 @@ namespace camera.utils
                         for (int x = 0; x < width; x++)
                         {
                             posOut = imgOut.WidthStep * y + x * 3;
-                            if (filterImgPtr[y * width + x] > 0)
+                            if (filterImgPtr[filterImgTmp.WidthStep * y + x] > 0)
                             {
                                 int tmp = ((srcPtr[posOut] * 15 + srcPtr[posOut + 1] * 75 + srcPtr[posOut + 2] * 38) >> 7);
                                 // Each channel is multiplied by the cumulative fraction for the

@@ -66,6 +66,11 @@ public class ImageHelpTests
         near(Color.Red, at(white, 3, 3), 0);
         near(skin, at(white, 80, 90), 0);
 
+        // Rows padded to four bytes: the whole face is still tone-adjusted alike.
+        Bitmap narrow = photo(Color.Blue).Clone(new Rectangle(0, 0, 158, 200), System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+        Mat adjusted = ImageHelp.replaceMatBackColor5(BitmapConverter.ToMat(narrow), "蓝色", red, 0);
+        Assert.Equal(at(adjusted, 80, 80), at(adjusted, 80, 130));
+
         // The variants that catch an error give null, here for an old colour that matches no case.
         Assert.Null(ImageHelp.replaceMatBackColor2(BitmapConverter.ToMat(photo(Color.Blue)), "黄色", red, 0));
     }
