@@ -391,9 +391,9 @@ namespace camera.utils
                     {
                         // Only pixels inside or on the largest background contour are blended; all
                         // others copy the source. The test runs once per pixel, so its cost grows
-                        // with both image size and contour length. If no contour was found,
-                        // contours[index] is not a valid element here.
-                        if (Cv2.PointPolygonTest(contours[index], new Point2f(x, y), false) != -1)
+                        // with both image size and contour length. If no contour was found, every
+                        // pixel copies the source.
+                        if (contours != null && contours.Length != 0 && Cv2.PointPolygonTest(contours[index], new Point2f(x, y), false) != -1)
                         {
                             pos = (mask.WidthStep * y) + (x);
                             ratio = (float)(maskPtr[pos]) / 255;

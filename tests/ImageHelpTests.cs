@@ -66,6 +66,10 @@ public class ImageHelpTests
         near(Color.Red, at(white, 3, 3), 0);
         near(skin, at(white, 80, 90), 0);
 
+        // A photo with no background to find is left as it is.
+        Mat grey = new Mat(20, 20, MatType.CV_8UC3, new Scalar(128, 128, 128));
+        near(Color.Gray, at(ImageHelp.replaceMatBackColor3(grey, "蓝色", red, 0), 5, 5), 0);
+
         // Rows padded to four bytes: the whole face is still tone-adjusted alike.
         Bitmap narrow = photo(Color.Blue).Clone(new Rectangle(0, 0, 158, 200), System.Drawing.Imaging.PixelFormat.Format24bppRgb);
         Mat adjusted = ImageHelp.replaceMatBackColor5(BitmapConverter.ToMat(narrow), "蓝色", red, 0);
