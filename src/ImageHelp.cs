@@ -734,9 +734,6 @@ namespace camera.utils
                     filterImgPtr = null;
                     srcPtr = null;
                 }
-                Console.WriteLine((int)grayImg.At<byte>(10, 10));
-                Cv2.ImShow("matBack2", grayImg);
-                Cv2.ImShow("src", new Mat(imgSrc, false));
                 //======================================合成背景================================
 
 

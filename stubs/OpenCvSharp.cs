@@ -113,7 +113,6 @@ namespace OpenCvSharp.CPlusPlus
         public Size Size() { return new Size(m.Cols, m.Rows); }
         public Mat[] Split() { return m.Split().Select(c => new Mat(c)).ToArray(); }
         public void Release() { m.Release(); }
-        public T At<T>(int i0, int i1) where T : unmanaged { return m.At<T>(i0, i1); }
         public IplImage ToIplImage(bool copyData)
         {
             if (!copyData) return new IplImage(m);
@@ -174,8 +173,6 @@ namespace OpenCvSharp.CPlusPlus
         {
             return Cv.Cv2.PointPolygonTest(To(contour), new Cv.Point2f(pt.X, pt.Y), measureDist);
         }
-
-        public static void ImShow(string winName, Mat mat) { Cv.Cv2.ImShow(winName, mat.m); }
 
         public static Scalar Mean(Mat src, Mat mask)
         {
