@@ -483,7 +483,8 @@ namespace camera.utils
                 }
                 // The Otsu mask is replaced by an all-white one; only the largest contour is then
                 // drawn black, so every smaller region is treated as foreground.
-                grayImg2 = new Mat(grayImg2.Rows, grayImg2.Cols, MatType.CV_8UC1, new Scalar(255));
+                grayImg2.Release();
+                grayImg2 = new Mat(src.Rows, src.Cols, MatType.CV_8UC1, new Scalar(255));
                 if (contours != null && hierarchiyIndexes != null && contours.Length != 0)
                 {
                     Cv2.DrawContours(grayImg2, contours, index, new Scalar(0), -1, LineType.AntiAlias, null, Int32.MaxValue, null);
@@ -626,7 +627,8 @@ namespace camera.utils
                 int index = 0;
                 Cv2.FindContours(grayImg, out contours, out hierarchiyIndexes, ContourRetrieval.External, ContourChain.ApproxNone, null);
                 //过滤独立轮廓
-                grayImg = new Mat(grayImg.Rows, grayImg.Cols, MatType.CV_8UC1, new Scalar(255));
+                grayImg.Release();
+                grayImg = new Mat(src.Rows, src.Cols, MatType.CV_8UC1, new Scalar(255));
                 if (contours != null && hierarchiyIndexes != null && contours.Length != 0)
                 {
                     double maxArea = 0;
@@ -778,6 +780,7 @@ namespace camera.utils
                 imgSrc?.ReleaseData();
                 imgColor?.ReleaseData();
                 mask?.ReleaseData();
+                filterImgTmp?.ReleaseData();
                 imgOut?.ReleaseData();
 
                 threshImg?.Release();
@@ -976,6 +979,8 @@ namespace camera.utils
                 // The scaled copy is wrapped in a new copied Mat, and the caller's src is left
                 // unchanged.
                 src = new Mat(imgSrc, true);
+                imgSrc.ReleaseData();
+                imgOut.ReleaseData();
                 srcPtr = null;
                 outPtr = null;
             }
