@@ -33,7 +33,6 @@ namespace camera.utils
             if (thread != null && thread.IsAlive == true)
             {
                 thread.Abort();
-                return;
             }
 
             // 另一个线程执行语音播报

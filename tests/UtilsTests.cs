@@ -15,9 +15,11 @@ public class UtilsTests
     public void say_leaves_the_spoken_text_in_speech_wav()
     {
         File.Delete("speech.wav");
+        // The second announcement comes while the first is still being spoken, and is spoken too.
+        TTS.say("好");
         TTS.say("请站好，准备拍照");
-        for (int i = 0; i < 100 && !(File.Exists("speech.wav") && new FileInfo("speech.wav").Length > 10000); i++) Thread.Sleep(100);
-        Assert.True(new FileInfo("speech.wav").Length > 10000);
+        for (int i = 0; i < 100 && !(File.Exists("speech.wav") && new FileInfo("speech.wav").Length > 100000); i++) Thread.Sleep(100);
+        Assert.True(new FileInfo("speech.wav").Length > 100000);
     }
 
     [Fact]
