@@ -1,5 +1,7 @@
+extern alias sysdata;
 using System;
 using System.IO;
+using sysdata::System.Data;
 using System.Data.OleDb;
 
 namespace camera.utils
@@ -21,7 +23,7 @@ namespace camera.utils
         /// </summary>
         public static OleDbDataReader getDataReader(String sql) {
 
-            return new OleDbCommand(sql, getConnection()).ExecuteReader();
+            return new OleDbCommand(sql, getConnection()).ExecuteReader(CommandBehavior.CloseConnection);
         }
 
         /// <summary>

@@ -26,6 +26,7 @@ namespace camera.utils
                 paras.Add(reader["parsName"].ToString(),reader["parsValue"].ToString());
 
             }
+            reader.Close();
         }
 
         /// <summary>

@@ -49,8 +49,7 @@ namespace System.Data.OleDb
 
         public int ExecuteNonQuery() { return command.ExecuteNonQuery(); }
 
-        /// <summary>The reader closes its connection once it is read to the end, so it holds no lock on the file after that.</summary>
-        public OleDbDataReader ExecuteReader() { return new OleDbDataReader(command.ExecuteReader(CommandBehavior.CloseConnection)); }
+        public OleDbDataReader ExecuteReader(CommandBehavior behavior) { return new OleDbDataReader(command.ExecuteReader(behavior)); }
     }
 
     public class OleDbDataReader
@@ -61,11 +60,8 @@ namespace System.Data.OleDb
 
         public object this[string name] { get { return reader[name]; } }
 
-        public bool Read()
-        {
-            if (reader.Read()) return true;
-            reader.Close();
-            return false;
-        }
+        public bool Read() { return reader.Read(); }
+
+        public void Close() { reader.Close(); }
     }
 }
