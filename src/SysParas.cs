@@ -23,7 +23,7 @@ namespace camera.utils
             // 将参数加入dictionary
             while (reader.Read())
             {
-                paras.Add(reader["parsName"].ToString(),reader["parsValue"].ToString());
+                paras[reader["parsName"].ToString()] = reader["parsValue"].ToString();
 
             }
             reader.Close();

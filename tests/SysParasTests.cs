@@ -22,6 +22,7 @@ public class SysParasTests
     public void parameters_added_changed_and_saved_come_back_from_the_database()
     {
         Assert.Equal(0, SysParas.addParas("photoWidth", "358"));
+        SysParas.getAllParas();
         Assert.Equal("358", load("photoWidth"));
 
         Assert.Equal(0, SysParas.setParas("photoWidth", "it's 441"));
