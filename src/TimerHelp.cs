@@ -32,7 +32,7 @@ namespace camera.utils
         ///即使设置了timer.Enabled=false,action正在执行还是会执行的，如果有线程锁就不会继续执行
         ///也可以在action内结束主动决定是否继续runtimer.Enabled=false;
         /// </summary>
-        public static void SetInterval(double interval, Action<ElapsedEventArgs> action)
+        public static Timer SetInterval(double interval, Action<ElapsedEventArgs> action)
         {
             var timer = new Timer(interval);
             timer.Elapsed += (sender, e) =>
@@ -41,6 +41,7 @@ namespace camera.utils
             };
 
             timer.Enabled = true;
+            return timer;
         }
     }
 }
