@@ -8,12 +8,12 @@ namespace camera.utils
     {
         private static Thread thread;
 
-        private static void sayInThreadd(String text)
+        private static void sayInThread(String text)
         {
             try
             {
                 //创建SAPI，立即加载，不用等待缓冲
-                ISpeechVoice voice = (ISpeechVoice)new SpVoice();
+                ISpeechVoice voice = new SpVoice();
                 voice.Rate = 1;
                 voice.Volume = 80;
                 voice.Voice = voice.GetVoices(string.Empty, string.Empty).Item(0);
@@ -36,7 +36,7 @@ namespace camera.utils
             }
 
             // 另一个线程执行语音播报
-            thread = new Thread(() => sayInThreadd(text));
+            thread = new Thread(() => sayInThread(text));
             thread.Start();
 
         }
