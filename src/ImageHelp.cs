@@ -22,9 +22,9 @@ namespace camera.utils
             Cv2.Canny(grayImg, edgeImg, 100, 200);
 
             Point[][] contours;
-            HierarchyIndex[] hierarchiyIndexes;
+            HierarchyIndex[] hierarchyIndexes;
 
-            Cv2.FindContours(edgeImg, out contours, out hierarchiyIndexes, ContourRetrieval.Tree, ContourChain.ApproxSimple, new Point(0, 0));
+            Cv2.FindContours(edgeImg, out contours, out hierarchyIndexes, ContourRetrieval.Tree, ContourChain.ApproxSimple, new Point(0, 0));
             if (contours != null)
             {
                 for (int i = 0; i < contours.Length; i++)
@@ -86,12 +86,12 @@ namespace camera.utils
             Cv2.Dilate(grayImg, grayImg, Cv2.GetStructuringElement(StructuringElementShape.Rect, new OpenCvSharp.CPlusPlus.Size(9, 9)));
 
             Point[][] contours;
-            HierarchyIndex[] hierarchiyIndexes;
+            HierarchyIndex[] hierarchyIndexes;
                 
             // FindContours changes its input image, so grayImg must not be read as a mask after
             // this call.
-            Cv2.FindContours(grayImg, out contours, out hierarchiyIndexes, ContourRetrieval.CComp, ContourChain.ApproxNone, null);
-            if (contours != null && hierarchiyIndexes != null)
+            Cv2.FindContours(grayImg, out contours, out hierarchyIndexes, ContourRetrieval.CComp, ContourChain.ApproxNone, null);
+            if (contours != null && hierarchyIndexes != null)
             {
                 for (int i = 0; i < contours.Length; i++)
                 {
@@ -137,15 +137,15 @@ namespace camera.utils
             Cv2.Erode(grayImg, grayImg, Cv2.GetStructuringElement(StructuringElementShape.Rect, new OpenCvSharp.CPlusPlus.Size(9, 9)));
             Cv2.Dilate(grayImg, grayImg, Cv2.GetStructuringElement(StructuringElementShape.Rect, new OpenCvSharp.CPlusPlus.Size(9, 9)));
             Point[][] contours;
-            HierarchyIndex[] hierarchiyIndexes;
+            HierarchyIndex[] hierarchyIndexes;
 
             // External keeps only outer boundaries, so holes inside the background region do not
             // yield separate contours.
-            Cv2.FindContours(grayImg, out contours, out hierarchiyIndexes, ContourRetrieval.External, ContourChain.ApproxNone, null);
+            Cv2.FindContours(grayImg, out contours, out hierarchyIndexes, ContourRetrieval.External, ContourChain.ApproxNone, null);
 
 
             // When nothing is found the image is returned without repainting.
-            if (contours != null && hierarchiyIndexes != null && contours.Length != 0)
+            if (contours != null && hierarchyIndexes != null && contours.Length != 0)
             {
                 double maxArea = 0;
                 int index = 0;
@@ -350,10 +350,10 @@ namespace camera.utils
             Cv2.Erode(grayImg2, grayImg2, Cv2.GetStructuringElement(StructuringElementShape.Rect, new OpenCvSharp.CPlusPlus.Size(9, 9)));
             Cv2.Dilate(grayImg2, grayImg2, Cv2.GetStructuringElement(StructuringElementShape.Rect, new OpenCvSharp.CPlusPlus.Size(9, 9)));
             Point[][] contours;
-            HierarchyIndex[] hierarchiyIndexes;
+            HierarchyIndex[] hierarchyIndexes;
             int index = 0;
-            Cv2.FindContours(grayImg2, out contours, out hierarchiyIndexes, ContourRetrieval.External, ContourChain.ApproxNone, null);
-            if (contours != null && hierarchiyIndexes != null && contours.Length != 0)
+            Cv2.FindContours(grayImg2, out contours, out hierarchyIndexes, ContourRetrieval.External, ContourChain.ApproxNone, null);
+            if (contours != null && hierarchyIndexes != null && contours.Length != 0)
             {
                 double maxArea = 0;
                 for (int i = 0; i < contours.Length; i++)
@@ -465,10 +465,10 @@ namespace camera.utils
 
                 //=============================通过轮廓签名后，确定前景掩模位置================================
                 Point[][] contours;
-                HierarchyIndex[] hierarchiyIndexes;
+                HierarchyIndex[] hierarchyIndexes;
                 int index = 0;
-                Cv2.FindContours(grayImg2, out contours, out hierarchiyIndexes, ContourRetrieval.External, ContourChain.ApproxNone, null);
-                if (contours != null && hierarchiyIndexes != null && contours.Length != 0)
+                Cv2.FindContours(grayImg2, out contours, out hierarchyIndexes, ContourRetrieval.External, ContourChain.ApproxNone, null);
+                if (contours != null && hierarchyIndexes != null && contours.Length != 0)
                 {
                     double maxArea = 0;
                     for (int i = 0; i < contours.Length; i++)
@@ -485,7 +485,7 @@ namespace camera.utils
                 // drawn black, so every smaller region is treated as foreground.
                 grayImg2.Release();
                 grayImg2 = new Mat(src.Rows, src.Cols, MatType.CV_8UC1, new Scalar(255));
-                if (contours != null && hierarchiyIndexes != null && contours.Length != 0)
+                if (contours != null && hierarchyIndexes != null && contours.Length != 0)
                 {
                     Cv2.DrawContours(grayImg2, contours, index, new Scalar(0), -1, LineType.AntiAlias, null, Int32.MaxValue, null);
                     // Eroding the white area lets the black background region grow by 3 pixels on
@@ -623,13 +623,13 @@ namespace camera.utils
 
                 //=============================通过轮廓签名后，确定前景掩模位置================================
                 Point[][] contours;
-                HierarchyIndex[] hierarchiyIndexes;
+                HierarchyIndex[] hierarchyIndexes;
                 int index = 0;
-                Cv2.FindContours(grayImg, out contours, out hierarchiyIndexes, ContourRetrieval.External, ContourChain.ApproxNone, null);
+                Cv2.FindContours(grayImg, out contours, out hierarchyIndexes, ContourRetrieval.External, ContourChain.ApproxNone, null);
                 //过滤独立轮廓
                 grayImg.Release();
                 grayImg = new Mat(src.Rows, src.Cols, MatType.CV_8UC1, new Scalar(255));
-                if (contours != null && hierarchiyIndexes != null && contours.Length != 0)
+                if (contours != null && hierarchyIndexes != null && contours.Length != 0)
                 {
                     double maxArea = 0;
                     for (int i = 0; i < contours.Length; i++)
