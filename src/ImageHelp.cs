@@ -79,7 +79,6 @@ namespace camera.utils
             Cv2.Threshold(grayImg, grayImg, 0, 255, ThresholdType.Otsu);
 
 
-            InputArray element = InputArray.Create(new float[9, 9]);
             // Erosion followed by dilation with the same 9×9 kernel is an opening, which removes
             // specks narrower than the kernel before contours are traced.
             Cv2.Erode(grayImg, grayImg, Cv2.GetStructuringElement(StructuringElementShape.Rect, new OpenCvSharp.CPlusPlus.Size(9, 9)));
@@ -133,7 +132,6 @@ namespace camera.utils
             // already 0/255 it leaves the two levels unchanged.
             Cv2.Threshold(grayImg, grayImg, 0, 255, ThresholdType.Otsu);
 
-            InputArray element = InputArray.Create(new float[9, 9]);
             Cv2.Erode(grayImg, grayImg, Cv2.GetStructuringElement(StructuringElementShape.Rect, new OpenCvSharp.CPlusPlus.Size(9, 9)));
             Cv2.Dilate(grayImg, grayImg, Cv2.GetStructuringElement(StructuringElementShape.Rect, new OpenCvSharp.CPlusPlus.Size(9, 9)));
             Point[][] contours;
@@ -207,7 +205,6 @@ namespace camera.utils
                 grayImg2 = new Mat();
                 Cv2.Threshold(grayImg, grayImg2, 0, 255, ThresholdType.Otsu);
 
-                InputArray element = InputArray.Create(new float[9, 9]);
                 // The dilation kernel (25) is larger than the erosion kernel (15), so the final
                 // mask is wider than the Otsu result, adding margin around the background area.
                 Cv2.Erode(grayImg2, grayImg2, Cv2.GetStructuringElement(StructuringElementShape.Rect, new OpenCvSharp.CPlusPlus.Size(15, 15)));
@@ -346,7 +343,6 @@ namespace camera.utils
             Mat grayImg2 = new Mat();
             Cv2.Threshold(grayImg, grayImg2, 0, 255, ThresholdType.Otsu);
 
-            InputArray element = InputArray.Create(new float[9, 9]);
             Cv2.Erode(grayImg2, grayImg2, Cv2.GetStructuringElement(StructuringElementShape.Rect, new OpenCvSharp.CPlusPlus.Size(9, 9)));
             Cv2.Dilate(grayImg2, grayImg2, Cv2.GetStructuringElement(StructuringElementShape.Rect, new OpenCvSharp.CPlusPlus.Size(9, 9)));
             Point[][] contours;

@@ -87,7 +87,6 @@ namespace OpenCvSharp.CPlusPlus
     {
         internal Cv.InputArray a;
 
-        public static InputArray Create(float[,] array) { return new InputArray { a = Cv.InputArray.Create(array) }; }
         public static implicit operator InputArray(double val) { return new InputArray { a = val }; }
     }
 
