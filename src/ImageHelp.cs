@@ -365,10 +365,10 @@ namespace camera.utils
             // Scales the raw channel-difference image by 2 and adds 1.5 with saturation, making
             // the blend mask brighter than the difference itself.
             Cv2.ConvertScaleAbs(grayImg, grayImg, 2, 1.5);
-            Mat matOut = new Mat(src.Rows, src.Cols, MatType.CV_8UC3, newColor);
+            Mat colorImg = new Mat(src.Rows, src.Cols, MatType.CV_8UC3, newColor);
 
             using (IplImage imgSrc = src.ToIplImage(true))
-            using (IplImage imgColor = matOut.ToIplImage(true))
+            using (IplImage imgColor = colorImg.ToIplImage(true))
             using (IplImage mask = grayImg.ToIplImage(true))
             using (IplImage imgOut = new IplImage(src.Size(), BitDepth.U8, 3))
             unsafe
