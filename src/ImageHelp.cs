@@ -662,11 +662,11 @@ namespace camera.utils
                     byte* srcPtr = (byte*)imgSrc.ImageData.ToPointer();
                     int posOut;
                     //RGB值 灰度化值 G=((R*15 + G*75 + B*38) >> 7);
-                    int sum = 100, maxSum = 100;
+                    int minGray = 100, maxGray = 100;
 
                     int width = filterImgTmp.Width;
                     int height = filterImgTmp.Height;
-                    int widthSize = width * height;
+                    int pixelCount = width * height;
 
                     int[] histogram = new int[256];
 
@@ -677,21 +677,21 @@ namespace camera.utils
                         {
                             posOut = imgOut.WidthStep * y + x * 3;
                             // Integer luma weights that sum to 128, so >>7 divides by 128 and
-                            // keeps tmp within 0..255; e.g. (100,100,100) gives 12800>>7 = 100.
+                            // keeps gray within 0..255; e.g. (100,100,100) gives 12800>>7 = 100.
                             // The weights apply to bytes in B,G,R order.
-                            int tmp = ((srcPtr[posOut] * 15 + srcPtr[posOut + 1] * 75 + srcPtr[posOut + 2] * 38) >> 7);
+                            int gray = ((srcPtr[posOut] * 15 + srcPtr[posOut + 1] * 75 + srcPtr[posOut + 2] * 38) >> 7);
                             // The filter mask is single-channel, so its row offset uses its own
                             // WidthStep and one byte per pixel.
                             if (filterImgPtr[filterImgTmp.WidthStep * y + x] > 0)
                             {
-                                histogram[tmp]++;
-                                if (tmp > maxSum)
+                                histogram[gray]++;
+                                if (gray > maxGray)
                                 {
-                                    maxSum = tmp;
+                                    maxGray = gray;
                                 }
-                                else if (tmp > 0 && tmp < sum)
+                                else if (gray > 0 && gray < minGray)
                                 {
-                                    sum = tmp;
+                                    minGray = gray;
                                 }
                             }
                         }
@@ -706,11 +706,11 @@ namespace camera.utils
                             // Bin 0 is skipped, so the running sum starts at bin 1. Dividing by
                             // the total pixel count rather than the foreground count keeps every
                             // fraction at or below 1, so the foreground can only get darker.
-                            hisPercent[i] = 1f * histogram[i] / widthSize;
+                            hisPercent[i] = 1f * histogram[i] / pixelCount;
                         }
                         else
                         {
-                            hisPercent[i] = hisPercent[i - 1] + 1f * histogram[i] / widthSize;
+                            hisPercent[i] = hisPercent[i - 1] + 1f * histogram[i] / pixelCount;
                         }
                     }
                     for (int y = 0; y < height; y++)
@@ -720,12 +720,12 @@ namespace camera.utils
                             posOut = imgOut.WidthStep * y + x * 3;
                             if (filterImgPtr[filterImgTmp.WidthStep * y + x] > 0)
                             {
-                                int tmp = ((srcPtr[posOut] * 15 + srcPtr[posOut + 1] * 75 + srcPtr[posOut + 2] * 38) >> 7);
+                                int gray = ((srcPtr[posOut] * 15 + srcPtr[posOut + 1] * 75 + srcPtr[posOut + 2] * 38) >> 7);
                                 // Each channel is multiplied by the cumulative fraction for the
                                 // pixel's luma; e.g. a fraction of 0.6 turns 200 into 120.
-                                srcPtr[posOut] = (byte)(hisPercent[tmp] * srcPtr[posOut]);
-                                srcPtr[posOut + 1] = (byte)(hisPercent[tmp] * srcPtr[posOut + 1]);
-                                srcPtr[posOut + 2] = (byte)(hisPercent[tmp] * srcPtr[posOut + 2]);
+                                srcPtr[posOut] = (byte)(hisPercent[gray] * srcPtr[posOut]);
+                                srcPtr[posOut + 1] = (byte)(hisPercent[gray] * srcPtr[posOut + 1]);
+                                srcPtr[posOut + 2] = (byte)(hisPercent[gray] * srcPtr[posOut + 2]);
                             }
                         }
                     }
