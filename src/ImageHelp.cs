@@ -821,28 +821,27 @@ namespace camera.utils
             Mat[] rgb = src.Split();
 
 
-            double r = 0;
-            double g = 0;
             double b = 0;
+            double g = 0;
+            double r = 0;
 
-            // Split yields B, G, R, so despite the names r holds the blue mean and b the red mean;
-            // each gain still matches the channel it is applied to.
-            r = Cv2.Mean(rgb[0], null).Val0;
+            // Split yields the channels in B, G, R order.
+            b = Cv2.Mean(rgb[0], null).Val0;
             g = Cv2.Mean(rgb[1], null).Val0;
-            b = Cv2.Mean(rgb[2], null).Val0;
-            double bgr = (r + g + b) / 3;
+            r = Cv2.Mean(rgb[2], null).Val0;
+            double bgr = (b + g + r) / 3;
 
 
             // A channel whose mean is 0 gives an infinite gain here.
-            double kr = bgr / r;
-            double kg = bgr / g;
             double kb = bgr / b;
+            double kg = bgr / g;
+            double kr = bgr / r;
 
             // AddWeighted with beta 0 just scales by the gain and saturates at 255; e.g. a mean of
             // 100 against an average of 120 gives a gain of 1.2.
-            Cv2.AddWeighted(rgb[0], kr, 0d, 0, 0d, rgb[0]);
+            Cv2.AddWeighted(rgb[0], kb, 0d, 0, 0d, rgb[0]);
             Cv2.AddWeighted(rgb[1], kg, 0d, 0, 0d, rgb[1]);
-            Cv2.AddWeighted(rgb[2], kb, 0d, 0, 0d, rgb[2]);
+            Cv2.AddWeighted(rgb[2], kr, 0d, 0, 0d, rgb[2]);
             Cv2.Merge(rgb, src);
             return src;
         }
