@@ -984,11 +984,9 @@ namespace camera.utils
 
         private static Bitmap iplImageToBitmap(IplImage img)
         {
-            Bitmap result = null;
             // The Bitmap shares img's pixel buffer without copying, so img must outlive the
             // returned Bitmap.
-            result = new Bitmap(img.Width, img.Height, img.WidthStep, PixelFormat.Format24bppRgb, img.ImageData);
-            return result;
+            return new Bitmap(img.Width, img.Height, img.WidthStep, PixelFormat.Format24bppRgb, img.ImageData);
         }
     }
 }
