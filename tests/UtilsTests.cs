@@ -37,8 +37,9 @@ public class UtilsTests
     public void SetInterval_runs_again_and_again()
     {
         int count = 0;
-        TimerHelp.SetInterval(50, e => Interlocked.Increment(ref count));
+        System.Timers.Timer timer = TimerHelp.SetInterval(50, e => Interlocked.Increment(ref count));
         Thread.Sleep(1000);
+        timer.Stop();
         Assert.True(count >= 3);
     }
 }
